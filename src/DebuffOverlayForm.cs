@@ -8,7 +8,7 @@ namespace dravofen;
 
 public class DebuffOverlayForm : Form
 {
-    private static readonly nint HWND_TOPMOST = new(-1);
+    private static readonly nint HWND_TOPMOST = -1;
 
     private static readonly Color C_BG = Color.FromArgb(13, 14, 26);
     private static readonly Color C_ON = Color.FromArgb(248, 113, 113);
@@ -20,13 +20,13 @@ public class DebuffOverlayForm : Form
     private static readonly Font F_TIME = new("맑은 고딕", 7.5f);
     private static readonly Font F_TINY_OUTLINE = new("Impact", 8.5f, FontStyle.Bold);
 
-    private List<DopingStatus> _debuffItems = [];
-    private bool _locked;
+    protected List<DopingStatus> _debuffItems = [];
+    protected bool _locked;
     private int _colCount = 10;
     private int _smartBorderScale = 100;
     private Point _dragStart;
     private bool _dragging;
-    private OverlayDisplayMode _displayMode;
+    protected OverlayDisplayMode _displayMode;
 
     private const int ITEM_H = 26;
     private const int PAD = 8;
@@ -37,7 +37,7 @@ public class DebuffOverlayForm : Form
     private const int COL_COUNT = 10;
 
     // Cell size in SmartBorder mode, scaled by SmartBorderScale (percent).
-    private int SmartSize => (int)Math.Round(36 * (_smartBorderScale / 100.0));
+    protected int SmartSize => (int)Math.Round(36 * (_smartBorderScale / 100.0));
 
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public int ColCount
@@ -47,7 +47,7 @@ public class DebuffOverlayForm : Form
     }
 
     // Resize the overlay to fit the current number of debuffs.
-    private void RecalcSize()
+    protected virtual void RecalcSize()
     {
         int n = _debuffItems.Count;
         // Rounds up. For example, 12 items with 10 columns give 2 rows, and 0 items give 0 rows.
@@ -498,7 +498,7 @@ public class DebuffOverlayForm : Form
         DrawBasicMode(g);
     }
 
-    private void DrawBasicMode(Graphics g)
+    protected virtual void DrawBasicMode(Graphics g)
     {
         using var bg = new SolidBrush(Color.FromArgb(210, 13, 14, 26));
         using var path = RoundRect(new Rectangle(0, 0, Width - 1, Height - 1), 8);
@@ -569,7 +569,7 @@ public class DebuffOverlayForm : Form
     }
 
     // IconOnly — color via opacity
-    private void DrawIconGrid(Graphics g)
+    protected virtual void DrawIconGrid(Graphics g)
     {
         // Drag-bar band with a bold title
         using var barBg = new SolidBrush(Color.FromArgb(76, 0, 0, 0));
@@ -613,7 +613,7 @@ public class DebuffOverlayForm : Form
     }
 
     // SmartBorder — inactive debuffs get their icon inside a colored border; active ones are left blank
-    private void DrawSmartBorderGrid(Graphics g)
+    protected virtual void DrawSmartBorderGrid(Graphics g)
     {
         using var barBg = new SolidBrush(Color.FromArgb(76, 0, 0, 0));
         g.FillRectangle(barBg, new Rectangle(0, 0, Width, DRAG_BAR_H));
@@ -659,7 +659,7 @@ public class DebuffOverlayForm : Form
         }
     }
 
-    private static void DrawAlphaIcon(Graphics g, Image icon, Rectangle rect, float alpha)
+    protected static void DrawAlphaIcon(Graphics g, Image icon, Rectangle rect, float alpha)
     {
         using var attrs = new ImageAttributes();
         // The default matrix is the identity, so only alpha is scaled. With 0.3, a fully opaque
@@ -669,7 +669,7 @@ public class DebuffOverlayForm : Form
         g.DrawImage(icon, rect, 0, 0, icon.Width, icon.Height, GraphicsUnit.Pixel, attrs);
     }
 
-    private static GraphicsPath RoundRect(Rectangle r, int rad)
+    protected static GraphicsPath RoundRect(Rectangle r, int rad)
     {
         var p = new GraphicsPath();
         p.AddArc(r.X, r.Y, rad * 2, rad * 2, 180, 90);

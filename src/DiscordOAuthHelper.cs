@@ -17,13 +17,14 @@ namespace dravofen
         /// Each poll request gives up after 8 seconds.
         /// </summary>
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
+        private static readonly string Server = Environment.GetEnvironmentVariable("DRAVOFEN_SERVER") ?? "https://login-service.example";
 
         // 세션 방식: 고유 ID 생성 → 브라우저 열기 → 폴링
         public static async Task<string> StartLoginAsync()
         {
             // 32 hex digits with no dashes, used to match the browser login to this poll loop.
             string sessionId = Guid.NewGuid().ToString("N");
-            string loginUrl  = $"https://login-service.example/api/auth/discord?session_id={sessionId}";
+            string loginUrl  = $"{Server}/api/auth/discord?session_id={sessionId}";
 
             // 브라우저 열기
             try
@@ -34,7 +35,7 @@ namespace dravofen
             catch { return null; }
 
             // 폴링 (3분 타임아웃)
-            string pollUrl = $"https://login-service.example/api/auth/discord/poll?session_id={sessionId}";
+            string pollUrl = $"{Server}/api/auth/discord/poll?session_id={sessionId}";
             // About 90 polls at 2-second intervals fit in this window.
             var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
 

@@ -194,7 +194,7 @@ namespace dravofen
             // null.
             for (int i = 0; i < 6; i++)
             {
-                if (File.Exists(Path.Combine(parent, "dravofen.csproj")) || File.Exists(Path.Combine(parent, "dravofen.sln")))
+                if (File.Exists(Path.Combine(parent, "전빠.csproj")) || File.Exists(Path.Combine(parent, "전빠.sln")))
                 {
                     projectDirFound = true;
                     break;
@@ -209,7 +209,7 @@ namespace dravofen
                 return Path.Combine(parent, "doping_items.json");
 
             // 배포 환경: AppData 폴더에 저장하여 쓰기 권한 보장 (Program Files 쓰기 거부 방지)
-            string appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dravofen");
+            string appDataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "전빠");
             if (!Directory.Exists(appDataDir))
             {
                 Directory.CreateDirectory(appDataDir);

@@ -12,6 +12,7 @@ namespace dravofen
     public static class SettingsSynchronizer
     {
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        private static readonly string Server = Environment.GetEnvironmentVariable("DRAVOFEN_SERVER") ?? "https://app-server.example";
 
         public class SettingsLoadResponse
         {
@@ -37,7 +38,7 @@ namespace dravofen
 
             try
             {
-                string url = $"https://app-server.example/api/buffCheck/settings?token={Uri.EscapeDataString(token)}";
+                string url = $"{Server}/api/buffCheck/settings?token={Uri.EscapeDataString(token)}";
                 var response = await _httpClient.GetAsync(url);
                 if (!response.IsSuccessStatusCode) return null;
 
@@ -63,7 +64,7 @@ namespace dravofen
 
             try
             {
-                string url = $"https://app-server.example/api/buffCheck/settings";
+                string url = $"{Server}/api/buffCheck/settings";
                 // The token travels in the JSON body here, but in the query string when loading.
                 var payload = new SavePayload { Token = token, Settings = settings };
                 string body = JsonConvert.SerializeObject(payload);

@@ -15,6 +15,7 @@ namespace dravofen
     public static class TokenVerifier
     {
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        private static readonly string Server = Environment.GetEnvironmentVariable("DRAVOFEN_SERVER") ?? "https://app-server.example";
 
         /// <summary>
         /// Never throws and never returns null; every failure comes back as Valid false with a
@@ -29,7 +30,7 @@ namespace dravofen
 
             try
             {
-                string url = $"https://app-server.example/api/buffCheck/verify?token={Uri.EscapeDataString(token)}";
+                string url = $"{Server}/api/buffCheck/verify?token={Uri.EscapeDataString(token)}";
                 var response = await _httpClient.GetAsync(url);
                 
                 // The body is parsed before the status is checked, so a JSON reply on an error

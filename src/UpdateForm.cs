@@ -18,8 +18,9 @@ public class UpdateForm : Form
     /// needs those rebuilt too. The value is shown as "v1.1" and compared with the server text.
     /// </summary>
     public const string CURRENT_VERSION = "1.1";
-    private const string VERSION_URL = "https://updates.example/app_version.txt";
-    private const string DOWNLOAD_URL = "https://updates.example";
+    private static readonly string Server = Environment.GetEnvironmentVariable("DRAVOFEN_SERVER") ?? "https://updates.example";
+    private static readonly string VERSION_URL = Server + "/app_version.txt";
+    private static readonly string DOWNLOAD_URL = Server;
 
     private Label lblLatestVer = null!;
     private Label lblStatusMsg = null!;
@@ -250,9 +251,7 @@ public class UpdateForm : Form
             lblLatestVer.ForeColor = C_ON;
             lblStatusMsg.Text = "✅ 현재 최신 버전을 사용 중입니다!";
             lblStatusMsg.ForeColor = C_ON;
-            pnlVersionBox.Paint += (s, e) => {
-                pnlVersionBox.Invalidate();
-            };
+            pnlVersionBox.Invalidate();
         }
         else
         {
