@@ -194,7 +194,7 @@ namespace dravofen.Tests
             {
                 var buffOverlay = Field<BuffOverlayForm>(form, "_buffOverlay");
                 var debuffOverlay = Field<DebuffOverlayForm>(form, "_debuffOverlay");
-                object live = null;
+                object live = null, reported = null;
                 Modal<HotkeyForm>(() => Click(form, "환경 설정"), dialog =>
                 {
                     Raise(dialog, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.F5));
@@ -204,11 +204,13 @@ namespace dravofen.Tests
                     Find<RadioButton>(dialog, "도핑/버프만").Checked = true;
                     live = (buffOverlay.HorizontalLayout, debuffOverlay.ColCount, debuffOverlay.SmartBorderScale, debuffOverlay.Visible);
                     Click(dialog, button);
+                    reported = (dialog.SelectedKey.ToString(), dialog.SelectedBuffHorizontal, dialog.SelectedDebuffColCount, dialog.SelectedSmartBorderScale, dialog.SelectedShowDebuff);
                 });
                 Assert.Equal((true, 10, 120, false), live);
 
                 var c = ReadConfig();
                 var expected = button == "확인" ? ("Ctrl + F5", true, 10, 120, false) : ("Shift + F10", false, 99, 100, true);
+                Assert.Equal(expected, reported);
                 Assert.Equal(expected, (c.ScanKey.ToString(), c.BuffHorizontalLayout, c.DebuffColCount, c.SmartBorderIconScale, c.ShowDebuffOverlay));
                 Assert.Equal((c.BuffHorizontalLayout, c.DebuffColCount, c.SmartBorderIconScale, c.ShowDebuffOverlay),
                     (buffOverlay.HorizontalLayout, debuffOverlay.ColCount, debuffOverlay.SmartBorderScale, debuffOverlay.Visible));
