@@ -11,20 +11,9 @@ namespace dravofen;
 /// </summary>
 public class BuffOverlayForm : DebuffOverlayForm
 {
-    private static readonly Color C_ON = Color.FromArgb(52, 211, 153);
-    private static readonly Color C_OFF = Color.FromArgb(75, 85, 99);
-    private static readonly Color C_BORDER_OFF = Color.FromArgb(248, 113, 113);
-    private static readonly Font F_ITEM = new("맑은 고딕", 8.5f, FontStyle.Bold);
-    private static readonly Font F_TIME = new("맑은 고딕", 7.5f);
-    private static readonly Font F_TITLE = new("맑은 고딕", 8.5f, FontStyle.Bold);
-
     private bool _horizontal;
 
-    private const int ITEM_H = 26;
     private const int BASIC_W = 130;  // one Basic-mode cell: icon and name
-    private const int PAD = 8;
-    private const int SMART_GAP = 6;
-    private const int DRAG_BAR_H = 12;
 
     public BuffOverlayForm()
     {
@@ -80,7 +69,7 @@ public class BuffOverlayForm : DebuffOverlayForm
 
         if (!_locked)
         {
-            using var dragBg = new SolidBrush(Color.FromArgb(60, C_ON));
+            using var dragBg = new SolidBrush(Color.FromArgb(60, C_GLOW_GREEN));
             using var dragPath = RoundRect(new Rectangle(0, 0, Width - 1, 6), 3);
             g.FillPath(dragBg, dragPath);
         }
@@ -128,11 +117,11 @@ public class BuffOverlayForm : DebuffOverlayForm
             var iconRect = new Rectangle(SMART_GAP + c.X * (s + SMART_GAP), DRAG_BAR_H + SMART_GAP + c.Y * (s + SMART_GAP), s, s);
             if (item.IsOn)
             {
-                using var glow = new Pen(Color.FromArgb(90, C_ON), 5);
+                using var glow = new Pen(Color.FromArgb(90, C_GLOW_GREEN), 5);
                 g.DrawRectangle(glow, iconRect);
             }
             DrawItemIcon(g, item, iconRect, 0.5f);
-            using var pen = new Pen(item.IsOn ? C_ON : C_BORDER_OFF, 2);
+            using var pen = new Pen(item.IsOn ? C_GLOW_GREEN : C_BORDER_OFF, 2);
             g.DrawRectangle(pen, iconRect);
         }
     }
@@ -143,7 +132,7 @@ public class BuffOverlayForm : DebuffOverlayForm
         g.FillRectangle(barBg, new Rectangle(0, 0, Width, DRAG_BAR_H));
         using var titleBrush = new SolidBrush(Color.FromArgb(200, 240, 240, 240));
         using var fmt = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
-        g.DrawString("Buff", F_TITLE, titleBrush, new RectangleF(0, 0, Width, DRAG_BAR_H), fmt);
+        g.DrawString("Buff", F_ITEM, titleBrush, new RectangleF(0, 0, Width, DRAG_BAR_H), fmt);
     }
 
     // The icon at full strength when ON and at offAlpha when OFF; a coloured square when it has no icon.
@@ -155,7 +144,7 @@ public class BuffOverlayForm : DebuffOverlayForm
             DrawAlphaIcon(g, icon, rect, item.IsOn ? 1f : offAlpha);
             return;
         }
-        using var brush = new SolidBrush(item.IsOn ? Color.FromArgb(150, C_ON) : Color.FromArgb(80, C_OFF));
+        using var brush = new SolidBrush(item.IsOn ? Color.FromArgb(150, C_GLOW_GREEN) : Color.FromArgb(80, C_OFF));
         g.FillRectangle(brush, rect);
     }
 }

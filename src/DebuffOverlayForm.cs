@@ -12,12 +12,12 @@ public class DebuffOverlayForm : Form
 
     private static readonly Color C_BG = Color.FromArgb(13, 14, 26);
     private static readonly Color C_ON = Color.FromArgb(248, 113, 113);
-    private static readonly Color C_OFF = Color.FromArgb(75, 85, 99);
+    protected static readonly Color C_OFF = Color.FromArgb(75, 85, 99);
     private static readonly Color C_GLOW_ON = Color.FromArgb(239, 68, 68);
-    private static readonly Color C_GLOW_GREEN = Color.FromArgb(52, 211, 153);
-    private static readonly Color C_BORDER_OFF = Color.FromArgb(248, 113, 113);
-    private static readonly Font F_ITEM = new("맑은 고딕", 8.5f, FontStyle.Bold);
-    private static readonly Font F_TIME = new("맑은 고딕", 7.5f);
+    protected static readonly Color C_GLOW_GREEN = Color.FromArgb(52, 211, 153);
+    protected static readonly Color C_BORDER_OFF = Color.FromArgb(248, 113, 113);
+    protected static readonly Font F_ITEM = new("맑은 고딕", 8.5f, FontStyle.Bold);
+    protected static readonly Font F_TIME = new("맑은 고딕", 7.5f);
     private static readonly Font F_TINY_OUTLINE = new("Impact", 8.5f, FontStyle.Bold);
 
     protected List<DopingStatus> _debuffItems = [];
@@ -28,12 +28,12 @@ public class DebuffOverlayForm : Form
     private bool _dragging;
     protected OverlayDisplayMode _displayMode;
 
-    private const int ITEM_H = 26;
-    private const int PAD = 8;
+    protected const int ITEM_H = 26;
+    protected const int PAD = 8;
     private const int ICON_SIZE = 32;
     private const int ICON_GAP = 4;
-    private const int SMART_GAP = 6;
-    private const int DRAG_BAR_H = 12;  // top strip = drag handle
+    protected const int SMART_GAP = 6;
+    protected const int DRAG_BAR_H = 12;  // top strip = drag handle
     private const int COL_COUNT = 10;
 
     // Cell size in SmartBorder mode, scaled by SmartBorderScale (percent).
