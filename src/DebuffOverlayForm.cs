@@ -43,7 +43,7 @@ public class DebuffOverlayForm : Form
     public int ColCount
     {
         get => _colCount;
-        set { _colCount = value; RecalcSize(); }
+        set { _colCount = value; UpdateItemsInternal(); }
     }
 
     // Resize the overlay to fit the current number of debuffs.
@@ -344,7 +344,7 @@ public class DebuffOverlayForm : Form
                 }
 
                 var data = bmp.LockBits(new Rectangle(0, 0, w, h),
-                    ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
+                    ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                 // For a 32bpp bitmap the stride is w * 4, so 426 x 102 copies 426 * 4 * 102 bytes.
                 int byteCount = Math.Abs(data.Stride) * h;
                 pixels = new byte[byteCount];
@@ -516,8 +516,8 @@ public class DebuffOverlayForm : Form
 
         if (_debuffItems.Count == 0)
         {
-            g.DrawString("디버프 스캔 대기...", F_TIME, new SolidBrush(Color.FromArgb(120, 100, 100)),
-                PAD + 2, PAD + 4);
+            using var waitBrush = new SolidBrush(Color.FromArgb(120, 100, 100));
+            g.DrawString("디버프 스캔 대기...", F_TIME, waitBrush, PAD + 2, PAD + 4);
             return;
         }
 
@@ -560,9 +560,8 @@ public class DebuffOverlayForm : Form
             if (item.IsOn && !string.IsNullOrEmpty(item.RemainingTime))
                 label += " (" + item.RemainingTime + ")";
 
-            g.DrawString(label, item.IsOn ? F_ITEM : F_TIME,
-                new SolidBrush(item.IsOn ? Color.White : Color.FromArgb(140, 120, 120)),
-                textX, y + PAD / 2);
+            using var textBrush = new SolidBrush(item.IsOn ? Color.White : Color.FromArgb(140, 120, 120));
+            g.DrawString(label, item.IsOn ? F_ITEM : F_TIME, textBrush, textX, y + PAD / 2);
 
             y += ITEM_H;
         }

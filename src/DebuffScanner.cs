@@ -454,8 +454,11 @@ namespace dravofen
 
                 if (softwareBitmap == null) return "";
 
-                var ocrResult = await _ocrEngine.RecognizeAsync(softwareBitmap);
-                return ocrResult?.Text ?? "";
+                using (softwareBitmap)
+                {
+                    var ocrResult = await _ocrEngine.RecognizeAsync(softwareBitmap);
+                    return ocrResult?.Text ?? "";
+                }
             }
             catch
             {

@@ -58,7 +58,7 @@ namespace dravofen
                                 return result.Token;
                         }
                     }
-                    catch (OperationCanceledException) { break; }
+                    catch (OperationCanceledException) when (cts.Token.IsCancellationRequested) { break; }
                     catch { /* 네트워크 오류 — 계속 폴링 */ }
                 }
                 // Reached when the 3-minute window ends without a token.

@@ -39,7 +39,9 @@ namespace dravofen
             StartPosition = FormStartPosition.CenterParent;
             ShowInTaskbar = false;
             this.DoubleBuffered = true;
-            // With no system border, this 1-px accent frame marks the window edge.
+            // With no system border, this 1-px accent frame marks the window edge. The 1-px padding
+            // keeps the docked panels from covering it.
+            Padding = new Padding(1);
             Paint += (s, e) => { using (var pen = new Pen(C_ACCENT, 1)) e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1); };
             BuildUI();
         }
