@@ -10,8 +10,8 @@ namespace dravofen
         /// JsonIgnore keeps these out of the saved file, so after loading they hold their defaults
         /// until set in code.
         /// </summary>
-        [JsonIgnore] public bool IsPremium { get; set; } = false; // [NEW] 프리미엄
-        [JsonIgnore] public string AccessToken { get; set; } = ""; // [NEW] 인증 토큰
+        [JsonIgnore] public bool IsPremium { get; set; } = false; // 프리미엄
+        [JsonIgnore] public string AccessToken { get; set; } = ""; // 인증 토큰
 
         public int OverlayX { get; set; } = 80;  // 딱지 오버레이 X 위치
         public int OverlayY { get; set; } = 120; // 딱지 오버레이 Y 위치
@@ -22,19 +22,19 @@ namespace dravofen
         public int CaptureWidth { get; set; } = 300;
         public int CaptureHeight { get; set; } = 700;
         public bool CaptureRegionSet { get; set; } = false;
-        public ShortcutKey ScanKey { get; set; } = new ShortcutKey { Key = Keys.F10, Shift = true }; // [NEW] 단축키
-        public string LastCategory { get; set; } = "전투"; // [NEW] 마지막 선택 카테고리
-        public Dictionary<string, List<string>> CategoryOrder { get; set; } = new Dictionary<string, List<string>>(); // [NEW] 카테고리별 순서
+        public ShortcutKey ScanKey { get; set; } = new ShortcutKey { Key = Keys.F10, Shift = true }; // 단축키
+        public string LastCategory { get; set; } = "전투"; // 마지막 선택 카테고리
+        public Dictionary<string, List<string>> CategoryOrder { get; set; } = new Dictionary<string, List<string>>(); // 카테고리별 순서
         public int DebuffCaptureX { get; set; } = 0;
         public int DebuffCaptureY { get; set; } = 0;
         public int DebuffCaptureWidth { get; set; } = 300;
         public int DebuffCaptureHeight { get; set; } = 300;
         public bool DebuffCaptureRegionSet { get; set; } = false;
         public int TargetIconSize { get; set; } = 48;    // OCR 대상 파일 아이콘 지정 사이즈
-        public List<string> ActiveAddons { get; set; } = new List<string>(); // [NEW] 활성화된 카테고리 목록
-        public Dictionary<string, string> ActiveAddonModes { get; set; } = new Dictionary<string, string>(); // [NEW] 카테고리별 서브 비주얼 모드 (Name -> Mode)
+        public List<string> ActiveAddons { get; set; } = new List<string>(); // 활성화된 카테고리 목록
+        public Dictionary<string, string> ActiveAddonModes { get; set; } = new Dictionary<string, string>(); // 카테고리별 서브 비주얼 모드 (Name -> Mode)
 
-        public OverlayDisplayMode DisplayMode { get; set; } = OverlayDisplayMode.SmartBorder; // [NEW] 표시 모드
+        public OverlayDisplayMode DisplayMode { get; set; } = OverlayDisplayMode.SmartBorder; // 표시 모드
         public int AlertVolume { get; set; } = 100;        // 디버프 알람 음량 (0~100)
         public bool BuffHorizontalLayout { get; set; } = false; // 버프 가로 정렬
         public bool ShowBuffOverlay { get; set; } = true;       // 버프 탭 오버레이 표시 여부
