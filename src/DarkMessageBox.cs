@@ -71,12 +71,12 @@ namespace dravofen
                 gw.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                 using var bW = new SolidBrush(Color.FromArgb(245, 158, 11));
                 gw.FillPolygon(bW, new[] { new PointF(20, 4), new PointF(3, 36), new PointF(37, 36) });
-                using var bOk = new SolidBrush(C_BG);
+                using var bBg = new SolidBrush(C_BG);
                 using var fw  = new Font("맑은 고딕", 16f, FontStyle.Bold);
                 var sfw = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
                 // The "!" is drawn in the background colour so it looks cut out of the triangle.
                 // The rectangle starts at y 11 to sit the mark in the wider lower part.
-                gw.DrawString("!", fw, bOk, new RectangleF(0, 11, 40, 25), sfw);
+                gw.DrawString("!", fw, bBg, new RectangleF(0, 11, 40, 25), sfw);
             }
             picIcon.Image = warnBmp;
             Controls.Add(picIcon);
@@ -104,13 +104,13 @@ namespace dravofen
         // ── 확인 모드 (예 / 아니오) ────────────────────────────
         public DarkMessageBox(string message, string title, bool confirm)
         {
-            Size textMaxSize2 = new Size(290, 1000);
-            Size textSize2    = TextRenderer.MeasureText(message, F_TEXT, textMaxSize2, TextFormatFlags.WordBreak);
-            int  msgHeight2   = Math.Max(75, textSize2.Height + 8);
+            Size textMaxSize = new Size(290, 1000);
+            Size textSize    = TextRenderer.MeasureText(message, F_TEXT, textMaxSize, TextFormatFlags.WordBreak);
+            int  msgHeight   = Math.Max(75, textSize.Height + 8);
             // Header 35 + gap 15 + message + button 32 + margin 30. A short message gives
-            // msgHeight2 75, so 187, raised to 190. The buttons then sit at 190 - 49 = 141.
-            int  fixedHeight2 = 35 + 15 + msgHeight2 + 32 + 30;
-            this.Size = new Size(400, Math.Max(190, fixedHeight2));
+            // msgHeight 75, so 187, raised to 190. The buttons then sit at 190 - 49 = 141.
+            int  fixedHeight = 35 + 15 + msgHeight + 32 + 30;
+            this.Size = new Size(400, Math.Max(190, fixedHeight));
             this.BackColor       = C_BG;
             this.FormBorderStyle = FormBorderStyle.None;
             this.StartPosition   = FormStartPosition.CenterParent;
@@ -123,11 +123,11 @@ namespace dravofen
 
             BuildHeader(title, true);
 
-            // Same centring for the 46px icon. With msgHeight2 75: 50 + 14 = 64.
-            int iconY2 = 35 + 15 + (msgHeight2 - 46) / 2;
+            // Same centring for the 46px icon. With msgHeight 75: 50 + 14 = 64.
+            int iconY = 35 + 15 + (msgHeight - 46) / 2;
             picIcon = new PictureBox
             {
-                Location  = new Point(20, iconY2),
+                Location  = new Point(20, iconY),
                 Size      = new Size(46, 46),
                 SizeMode  = PictureBoxSizeMode.Zoom,
                 BackColor = Color.Transparent
@@ -152,7 +152,7 @@ namespace dravofen
                 Font      = F_TEXT,
                 ForeColor = C_TEXT,
                 Location  = new Point(78, 35 + 15),
-                Size      = new Size(290, msgHeight2),
+                Size      = new Size(290, msgHeight),
                 TextAlign = ContentAlignment.MiddleLeft,
                 BackColor = Color.Transparent
             };
@@ -234,7 +234,7 @@ namespace dravofen
                 Size      = size,
                 Location  = loc,
                 FlatStyle = FlatStyle.Flat,
-                BackColor = accent ? Color.FromArgb(38, 42, 68) : Color.FromArgb(38, 42, 68),
+                BackColor = Color.FromArgb(38, 42, 68),
                 ForeColor = accent ? C_TEXT : C_MUTED,
                 Font      = F_BTN,
                 Cursor    = Cursors.Hand
