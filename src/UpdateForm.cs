@@ -236,7 +236,6 @@ public class UpdateForm : Form
         // Disabled so repeated clicks cannot start overlapping requests; UpdateVersionUI and
         // ShowError enable it again.
         btnRecheck.Enabled = false;
-        pnlVersionBox.Paint -= null;
     }
 
     private void UpdateVersionUI(string latestVersion)
