@@ -27,7 +27,7 @@ public class BuffOverlayForm : DebuffOverlayForm
     public bool HorizontalLayout
     {
         get => _horizontal;
-        set { _horizontal = value; UpdateItems(_debuffItems); }
+        set { _horizontal = value; UpdateItems(_items); }
     }
 
     // Column and row of the i-th item.
@@ -35,7 +35,7 @@ public class BuffOverlayForm : DebuffOverlayForm
 
     protected override void RecalcSize()
     {
-        int n = _debuffItems.Count;
+        int n = _items.Count;
         // Two lines across; for example 5 items fill 3 lines of 2.
         int lines = (n + 1) / 2;
         int across = Math.Min(n, 2);
@@ -74,16 +74,16 @@ public class BuffOverlayForm : DebuffOverlayForm
             g.FillPath(dragBg, dragPath);
         }
 
-        if (_debuffItems.Count == 0)
+        if (_items.Count == 0)
         {
             using var wait = new SolidBrush(Color.FromArgb(100, 120, 110));
             g.DrawString("버프 스캔 대기...", F_TIME, wait, PAD + 2, PAD + 4);
             return;
         }
 
-        for (int i = 0; i < _debuffItems.Count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
-            var item = _debuffItems[i];
+            var item = _items[i];
             Point c = Cell(i);
             int x = PAD + c.X * BASIC_W;
             int y = PAD + c.Y * ITEM_H;
@@ -98,10 +98,10 @@ public class BuffOverlayForm : DebuffOverlayForm
     protected override void DrawIconGrid(Graphics g)
     {
         DrawTitleBar(g);
-        for (int i = 0; i < _debuffItems.Count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
             Point c = Cell(i);
-            DrawItemIcon(g, _debuffItems[i], new Rectangle(4 + c.X * 36, DRAG_BAR_H + 4 + c.Y * 36, 32, 32), 0.3f);
+            DrawItemIcon(g, _items[i], new Rectangle(4 + c.X * 36, DRAG_BAR_H + 4 + c.Y * 36, 32, 32), 0.3f);
         }
     }
 
@@ -110,9 +110,9 @@ public class BuffOverlayForm : DebuffOverlayForm
     {
         DrawTitleBar(g);
         int s = SmartSize;
-        for (int i = 0; i < _debuffItems.Count; i++)
+        for (int i = 0; i < _items.Count; i++)
         {
-            var item = _debuffItems[i];
+            var item = _items[i];
             Point c = Cell(i);
             var iconRect = new Rectangle(SMART_GAP + c.X * (s + SMART_GAP), DRAG_BAR_H + SMART_GAP + c.Y * (s + SMART_GAP), s, s);
             if (item.IsOn)

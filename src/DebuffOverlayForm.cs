@@ -20,9 +20,9 @@ public class DebuffOverlayForm : Form
     protected static readonly Font F_TIME = new("맑은 고딕", 7.5f);
     private static readonly Font F_TINY_OUTLINE = new("Impact", 8.5f, FontStyle.Bold);
 
-    protected List<DopingStatus> _debuffItems = [];
+    protected List<DopingStatus> _items = [];
     protected bool _locked;
-    private int _colCount = 10;
+    private int _colCount = COL_COUNT;
     private int _smartBorderScale = 100;
     private Point _dragStart;
     private bool _dragging;
@@ -49,7 +49,7 @@ public class DebuffOverlayForm : Form
     // Resize the overlay to fit the current number of debuffs.
     protected virtual void RecalcSize()
     {
-        int n = _debuffItems.Count;
+        int n = _items.Count;
         // Rounds up. For example, 12 items with 10 columns give 2 rows, and 0 items give 0 rows.
         int rows = (n + _colCount - 1) / _colCount;
         int w, h;
@@ -161,10 +161,10 @@ public class DebuffOverlayForm : Form
         get
         {
             var cp = base.CreateParams;
-            cp.ExStyle |= 0x00000008; // WS_EX_TOPMOST
+            cp.ExStyle |= WS_EX_TOPMOST;
             // WS_EX_NOACTIVATE keeps focus in the window underneath when the overlay is clicked or
             // dragged.
-            cp.ExStyle |= 0x08000000; // WS_EX_NOACTIVATE
+            cp.ExStyle |= WS_EX_NOACTIVATE;
             return cp;
         }
     }
@@ -280,7 +280,7 @@ public class DebuffOverlayForm : Form
     {
         // The caller's list reference is stored as is, before marshaling. Later changes to that
         // list show up at the next redraw.
-        _debuffItems = debuffs;
+        _items = debuffs;
         // May be called off the UI thread; marshal synchronously with Invoke.
         if (InvokeRequired)
         {
@@ -310,9 +310,9 @@ public class DebuffOverlayForm : Form
         int w = Width;
         int h = Height;
 
-        int lvl = GetWindowLong(Handle, GWL_EXSTYLE);
-        if ((lvl & WS_EX_LAYERED) == 0)
-            SetWindowLong(Handle, GWL_EXSTYLE, lvl | WS_EX_LAYERED);
+        int ex = GetWindowLong(Handle, GWL_EXSTYLE);
+        if ((ex & WS_EX_LAYERED) == 0)
+            SetWindowLong(Handle, GWL_EXSTYLE, ex | WS_EX_LAYERED);
 
         // Layered render via UpdateLayeredWindow:
         //   1. Draw the overlay into a 32bpp bitmap
@@ -514,7 +514,7 @@ public class DebuffOverlayForm : Form
             g.FillPath(dragBg, dragPath);
         }
 
-        if (_debuffItems.Count == 0)
+        if (_items.Count == 0)
         {
             using var waitBrush = new SolidBrush(Color.FromArgb(120, 100, 100));
             g.DrawString("디버프 스캔 대기...", F_TIME, waitBrush, PAD + 2, PAD + 4);
@@ -522,7 +522,7 @@ public class DebuffOverlayForm : Form
         }
 
         int y = PAD;
-        foreach (var item in _debuffItems)
+        foreach (var item in _items)
         {
             var icon = IconManager.GetIcon(item.Name);
             float textX = PAD + ICON_SIZE + ICON_GAP;
@@ -580,7 +580,7 @@ public class DebuffOverlayForm : Form
 
         int i = 0;
         const int ICON_TOP = DRAG_BAR_H;
-        foreach (var item in _debuffItems)
+        foreach (var item in _items)
         {
             int col = i % _colCount;
             int row = i / _colCount;
@@ -588,7 +588,7 @@ public class DebuffOverlayForm : Form
             // gap gives a 36 px pitch.
             int x = 4 + col * 36;
             int y = ICON_TOP + 4 + row * 36;
-            Rectangle iconRect = new(x, y, 32, 32);
+            Rectangle iconRect = new(x, y, ICON_SIZE, ICON_SIZE);
 
             var icon = IconManager.GetIcon(item.Name);
             if (icon != null)
@@ -622,7 +622,7 @@ public class DebuffOverlayForm : Form
         g.DrawString("deBuff", titleFont, titleBrush, new RectangleF(0, 0, Width, DRAG_BAR_H), fmt);
 
         int i = 0;
-        foreach (var item in _debuffItems)
+        foreach (var item in _items)
         {
             int col = i % _colCount;
             int row = i / _colCount;
@@ -646,10 +646,10 @@ public class DebuffOverlayForm : Form
                 }
                 else
                 {
-                    using var barBg2 = new SolidBrush(Color.FromArgb(80, clrBrd.R, clrBrd.G, clrBrd.B));
-                    g.FillRectangle(barBg2, iconRect);
-                    using var pen2 = new Pen(clrBrd, 2);
-                    g.DrawRectangle(pen2, iconRect);
+                    using var iconBg = new SolidBrush(Color.FromArgb(80, clrBrd.R, clrBrd.G, clrBrd.B));
+                    g.FillRectangle(iconBg, iconRect);
+                    using var pen = new Pen(clrBrd, 2);
+                    g.DrawRectangle(pen, iconRect);
                 }
             }
             // Every item advances the slot, including active items that draw nothing. This keeps

@@ -102,7 +102,7 @@ namespace dravofen.Tests
                 screen.Show();
                 screen.Refresh();
                 Control overlay = debuff ? Field<DebuffOverlayForm>(form, "_debuffOverlay") : Field<BuffOverlayForm>(form, "_buffOverlay");
-                List<DopingStatus> Items() => Field<List<DopingStatus>>(overlay, "_debuffItems");
+                List<DopingStatus> Items() => Field<List<DopingStatus>>(overlay, "_items");
                 Click(form, "실시간 스캔");
                 bool seen = WaitFor(() => Items().Any(i => i.IsOn));
                 Click(form, "스캔 중지");
